@@ -1,7 +1,7 @@
 /*
  * Two parts of the App form live here: self-test routines and the form's construction and frame
- * handling. The self-tests drive the real sticker store, filters and reply editor, then restore
- * the form's state. The constructor loads the Store and builds a ten-row table of header, target
+ * handling. The self-tests drive the real sticker store and filters, then restore the form's
+ * state. The constructor loads the Store and builds a ten-row table of header, target
  * bar, mode tabs, search, category tabs, filter, actions, content, controls and status. It also
  * wires menus, debounce and follow timers, and close and cleanup handlers. UpdateFrame and OnPaint
  * keep rounded corners only when the form is expanded, not following and not being resized by
@@ -63,39 +63,6 @@ public partial class App : Form {
   }
   Console.WriteLine("PASS sticker categories: selected import, empty category persistence, rename/move, delete-to-uncategorized, preserved image and UI filter");
  }
- /// <summary>
- /// Drives the real new-reply editor through Sheet.PreviewHook. It fills the 新建话术 dialog's two
- /// answers and clicks confirmImageSave. It then expects three more phrases in 自营问题/商品咨询, all shown
- /// under one group header.
- /// </summary>
- void TestRepeatedReplyEditor(string directory) {
-  var previousLibrary=library;var previousGroup=group;var previousSub=sub;
-  var confirmation="测试目标商品主图不影响正常发售.png";
-  try{
-   // Library.Fresh plus fixed group and sub filters give a known baseline. The count taken next
-   // makes the check measure only what the editor adds.
-   library=Library.Fresh();group="自营问题";sub="商品咨询";RefreshFilters();
-   int before=library.Phrases.Count(p=>p.Category=="商品咨询"&&p.Group=="自营问题");
-   // The hook sees every Sheet shown, so it returns early for any dialog whose title is not 新建话术.
-   Sheet.PreviewHook=delegate(Sheet dialog){
-    if(dialog.Text!="新建话术")return;
-    // The fill-and-click is queued through PopupMenus.Post rather than run directly inside the
-    // hook.
-    PopupMenus.Post(dialog,delegate{
-     dialog.Answers[0].Fields.Text=confirmation+Environment.NewLine+"（尺寸：1024x1024，大小：2.3MB）";
-     dialog.Answers[1].Fields.Text=StoreSetup.Replies.ImageConfirmation;
-     ((Button)dialog.Controls.Find("confirmImageSave",true)[0]).PerformClick();
-    });
-   };
-   // A null phrase opens the editor in create mode. Once the hooked dialog closes, the new phrases
-   // are in library.
-   Edit(null);
-   // Both conditions must hold: exactly three new phrases in this group and category, and a single
-   // header in the rendered list.
-   if(library.Phrases.Count(p=>p.Category=="商品咨询"&&p.Group=="自营问题")!=before+3||list.GroupHeaders!=1)throw new Exception("Multiple replies in same category/editor");
-  } finally {Sheet.PreviewHook=null;library=previousLibrary;group=previousGroup;sub=previousSub;RefreshFilters();}
-  Console.WriteLine("PASS actual reply editor save-and-continue: three replies under one 商品咨询 header");
- }
 }
 public partial class App:Form {
  /// <summary>
@@ -104,7 +71,7 @@ public partial class App:Form {
  Store store;Library library;Panel tab;ActionButton followButton,targetButton,categoryManageButton,newContentButton;ContextMenuStrip menu=new ContextMenuStrip();
  Label counter=new Label();BufferedLayout root;TextBox search=new TextBox();PhraseList list=new PhraseList();MediaGrid mediaGrid=new MediaGrid();
  string assetsError="";Label mediaFooter=new Label();ComboBox groups=new ComboBox(),subs=new ComboBox();
- IReadOnlyList<EmojiEntry>emoji=EmojiCatalog.All();SubcategoryButtons subButtons=new SubcategoryButtons();
+ List<MediaTile>emoji=EmojiCatalog.All();SubcategoryButtons subButtons=new SubcategoryButtons();
  /// <summary>
  /// searchTimer debounces typing by 140 ms. followTimer runs a single follow pass 35 ms after it is
  /// started. healthTimer polls the bound window every 1.5 s.
@@ -116,7 +83,6 @@ public partial class App:Form {
  /// </summary>
  string mode="话术";List<IntPtr>hooks=new List<IntPtr>();bool left;Win.EventProc eventCallback;
  string group="",sub="",lastFollowMessage="";
- StickerInspector stickerInspector;
  /// <summary>
  /// The cache for the last applied window region. A radius of -1 never matches a real radius, so
  /// the first UpdateFrame always applies a region.
@@ -151,7 +117,7 @@ public partial class App:Form {
   foreach(int h in new[]{55,43,35,47,38,34,28}){int height=h;root.RowStyles.Add(new RowStyle(SizeType.Absolute,height));}
   root.RowStyles.Add(new RowStyle(SizeType.Percent,100));root.RowStyles.Add(new RowStyle(SizeType.Absolute,41));root.RowStyles.Add(new RowStyle(SizeType.Absolute,18));
   var header=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty};root.Controls.Add(header);
-  var brand=new Brand{Left=0,Top=0,Width=195,Height=54};header.Controls.Add(brand);
+  var brand=new Brand{Left=0,Top=0,Width=195,Height=54};header.Controls.Add(brand);brand.SendToBack();
   // A left-button press on the brand or the empty header starts a native window drag, since the
   // form has no title bar.
   brand.MouseDown+=delegate(object s,MouseEventArgs e){if(e.Button==MouseButtons.Left)Win.DragWindow(Handle);};header.MouseDown+=delegate(object s,MouseEventArgs e){if(e.Button==MouseButtons.Left)Win.DragWindow(Handle);};

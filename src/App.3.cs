@@ -175,7 +175,7 @@ public partial class App : Form
                 // new subgroup under that child's group.
                 string parent = (string)(tree.SelectedNode.Tag ?? tree.SelectedNode.Text);
                 string name = AskName("新建小类", "");
-                if (name == null || Commit(updated => updated.AddChild(parent, name))) { if (name != null) reload(); }
+                if (name == null || Commit(updated => updated.AddSub(parent, name))) { if (name != null) reload(); }
             };
             var rename = Button("重命名", 105); rename.Location = new Point(343, 117); dialog.Controls.Add(rename);
             rename.Click += delegate {
@@ -187,14 +187,14 @@ public partial class App : Form
                 string parent = (string)tree.SelectedNode.Tag;
                 string name = AskName("重命名", old);
                 if (name == null) return;
-                if ((major ? Commit(updated => updated.RenameGroup(old, name)) : Commit(updated => updated.RenameChild(parent, old, name)))) reload();
+                if ((major ? Commit(updated => updated.Rename(old, null, name)) : Commit(updated => updated.Rename(parent, old, name)))) reload();
             };
             var remove = Button("删除类目", 105); remove.Location = new Point(343, 160); dialog.Controls.Add(remove);
             remove.Click += delegate {
                 if (tree.SelectedNode == null) return;
                 // A group node gives a null Sub, which DeleteCategory reads as "delete the whole
                 // group".
-                var selection = new CategoryChoice((string)tree.SelectedNode.Tag, tree.SelectedNode.Parent == null ? null : tree.SelectedNode.Text);
+                var selection = new CategoryChoice { Group = (string)tree.SelectedNode.Tag, Sub = tree.SelectedNode.Parent == null ? null : tree.SelectedNode.Text };
                 if (DeleteCategory(selection, dialog)) reload();
             };
             var done = Button("完成", 105); done.Location = new Point(343, 344); done.Accent = true; dialog.Controls.Add(done);
@@ -208,7 +208,7 @@ public partial class App : Form
     /// </summary>
     private List<CategoryChoice> Choices()
     {
-        return library.Groups.SelectMany(g => g.Children.Select(c => new CategoryChoice(g.Name, c))).ToList();
+        return library.Groups.SelectMany(g => g.Children.Select(c => new CategoryChoice { Group = g.Name, Sub = c })).ToList();
     }
 
     /// <summary>
@@ -419,7 +419,7 @@ public partial class App : Form
                 windows.Items.Clear();
                 // Each rebuild takes a new snapshot of the top-level windows, so the Refresh
                 // button picks up windows opened after the dialog appeared.
-                foreach (IntPtr candidate in Win.VisibleWindows().Where(Candidate)) windows.Items.Add(new WindowChoice(DescribeWindow(candidate), candidate));
+                foreach (IntPtr candidate in Win.VisibleWindows().Where(Candidate)) windows.Items.Add(new WindowChoice { Title = DescribeWindow(candidate), Handle = candidate });
                 if (windows.Items.Count > 0) windows.SelectedIndex = 0;
             };
             reload();
@@ -430,7 +430,7 @@ public partial class App : Form
             Action select = delegate { if (windows.SelectedItem != null) { dialog.DialogResult = DialogResult.OK; dialog.Close(); } };
             bind.Click += delegate { select(); };
             windows.DoubleClick += delegate { select(); };
-            dialog.ShowDialog(this);
+            if (dialog.ShowDialog(this) == DialogResult.OK) Bind(((WindowChoice)windows.SelectedItem).Handle);
         }
     }
     /// <summary>

@@ -383,7 +383,7 @@ public partial class App : Form
             ActionButton delete=Button("删除分类",112); delete.SetBounds(298,116,112,34); dialog.Controls.Add(delete);
             // After confirmation the category is deleted from a clone, which the message says
             // moves its images to the unclassified category.
-            delete.Click+=delegate{ if(names.SelectedItem==null || Equals(names.SelectedItem,"全部")) return; string name=names.SelectedItem.ToString(); DialogResult result=MessageBox.Show(this,"将分类“"+name+"”中的 "+stickerLibrary.AssetsIn(name).Count+" 张图片移入“未分类”？",StickerLibrary.Unclassified,MessageBoxButtons.OKCancel,MessageBoxIcon.Warning); if(result!=DialogResult.OK) return; StickerLibrary next=stickerLibrary.Clone(); next.DeleteCategory(name); if(SaveStickerLibrary(next)) refresh(); };
+            delete.Click+=delegate{ if(names.SelectedItem==null || Equals(names.SelectedItem,"全部")) return; string name=names.SelectedItem.ToString(); DialogResult result=MessageBox.Show(this,"将分类“"+name+"”中的 "+stickerLibrary.AssetsIn(name).Count+" 张图片移入“未分类”？",StickerLibrary.Unclassified,MessageBoxButtons.OKCancel,MessageBoxIcon.Warning); if(result!=DialogResult.OK) return; StickerLibrary next=stickerLibrary.Clone(); next.RemoveCategory(name); if(SaveStickerLibrary(next)) refresh(); };
             // Setting DialogResult closes the modal sheet.
             ActionButton close=Button("完成",112); close.SetBounds(298,256,112,34); close.Accent=true; close.Click+=delegate{dialog.DialogResult=DialogResult.OK;}; dialog.Controls.Add(close);
             dialog.Controls.Add(new Label{Text="删除分类会将图片移入“未分类”，不会删除图片。",Left=20,Top=315,Width=390,Height=24}); dialog.ShowDialog(this);

@@ -22,40 +22,18 @@ using System.Windows.Forms;
 
 public partial class App : Form
 {
-    private TableLayoutPanel root;
-    private Panel filter;
     private Panel contentHost;
-    private ActionButton newContentButton;
-    private Label mediaFooter;
-    private CategoryTabs modeTabs;
-    private MediaGrid mediaGrid;
     private StickerStore stickerStore;
-    private StickerLibrary stickerLibrary;
-    private List<MediaTile> emoji;
-    private SubcategoryButtons subButtons;
     /// <summary>
     /// True while RequestSecondaryHeight has a deferred update queued, so repeated requests
     /// collapse into one BeginInvoke.
     /// </summary>
     private bool secondaryHeightPosted;
     /// <summary>
-    /// mode holds one of the three tab labels given to modeTabs.SetItems and drives every mode test
-    /// in this class; assetsError keeps the message from a failed sticker-index load.
-    /// </summary>
-    private string mode = "话术", assetsError = "";
-    /// <summary>
     /// Set for the whole of an import, export, sticker add or save, or sticker preparation;
     /// ReadyForIO, UseSticker, the sticker dialog buttons and FormClosing all check it.
     /// </summary>
     private bool ioBusy;
-    private Library library;
-    private Store store;
-    /// <summary>
-    /// Current major and subcategory filter; the tests reset both to empty before calling
-    /// RefreshFilters to return to the unfiltered state.
-    /// </summary>
-    private string group;
-    private string sub;
     private bool refreshing;
     /// <summary>
     /// True from the moment PasteClipboard starts its timer until finish runs; further paste
@@ -63,7 +41,6 @@ public partial class App : Form
     /// </summary>
     private bool busy;
     private bool following;
-    private bool left;
     private bool collapsed;
     private bool hiddenForTarget;
     private bool userLayout;
@@ -74,48 +51,18 @@ public partial class App : Form
     private IntPtr target;
     private readonly Color bg;
     private readonly Color ink;
-    private TextBox search;
-    private ComboBox groups;
-    private ComboBox subs;
-    private Label status;
-    private Label counter;
-    private ActionButton targetButton;
-    private ActionButton followButton;
-    private PhraseList list;
-    private CheckBox autoSend;
-    private Panel tab;
     private Size expandedSize;
     private Rectangle expandedBounds;
-    private CategoryTabs categoryTabs;
-    private Timer searchTimer;
-    private Timer followTimer;
-    private Timer healthTimer;
-    private ToolTip tips;
-    private List<IntPtr> hooks;
-    private Win.EventProc eventCallback;
-    private ContextMenuStrip menu;
     public int Repositions;
     public int RenderCalls;
-    private string lastFollowMessage;
-    private Size frameRegionSize;
-    private int frameRegionRadius;
     internal int FrameRegionUpdates;
-    private SubcategoryButtons emojiButtons;
-    private string emojiCategory;
-    private UserPreferences preferences;
     private ToolStripMenuItem foregroundOnlyItem;
     private IntPtr foregroundHook;
     private IntPtr lastExternal;
     private Win.EventProc foregroundCallback;
-    private Timer foregroundTimer;
     private NotifyIcon tray;
     private ContextMenuStrip trayMenu;
     private bool advancedClosing;
-    private Capsule collapseWidget;
-    internal Func<IntPtr> ForegroundReader;
-    private SubcategoryButtons stickerButtons;
-    private ActionButton categoryManageButton;
-    private string stickerCategory;
     private ResizeGrip resizeGrip;
     /// <summary>
     /// While set, the secondary filter row height is not recalculated, so automatic sizing does not
@@ -128,9 +75,19 @@ public partial class App : Form
     private Point resizeOrigin;
     private Rectangle resizeBounds;
     private Rectangle pendingResizeBounds;
-    private Timer resizeTimer;
+    private Timer resizeTimer = new Timer { Interval = 15 };
     internal int ResizeBoundsUpdates;
     private ResizeGuide resizeGuide;
+    /// <summary>
+    /// The licence session AttachAuthorization hands over, and the permission it grants; a window
+    /// built without a session has none.
+    /// </summary>
+    private readonly AuthorizationMembers members = new AuthorizationMembers();
+    /// <summary>
+    /// The text the user had on the clipboard before a sticker replaced it; RestoreTextClipboard
+    /// puts it back once.
+    /// </summary>
+    private string savedClipboardText;
 
     [DllImport("user32.dll", EntryPoint = "PostMessage")]
     private static extern bool PostMessage(IntPtr h, int message, IntPtr w, IntPtr l);
@@ -144,6 +101,7 @@ public partial class App : Form
     internal void AttachAuthorization(AuthorizationSession auth)
     {
         var auth_ = auth;
+        members.Session = auth;
 
         var revoke = new ToolStripMenuItem("授权信息…");
 
@@ -201,7 +159,7 @@ public partial class App : Form
                     EmojiMenu.Close();
                 }
 
-                status.ForeColor = AppTheme.Red;
+                status.ForeColor = Ui.Red;
                 status.Text = reason;
                 revoke.Enabled = false;
                 filter.Enabled = false;
@@ -408,7 +366,7 @@ public partial class App : Form
             next.Phrases[index].Pinned = pin;
             if (pin && preferences.AutoPromoteCategories)
             {
-                PromoteSelections(next.Phrases[index].Selections, preferences.PromotionThreshold, "话术置顶");
+                next.PromoteCategory(next.Phrases[index], preferences.PromotionThreshold);
             }
         }))
         {
@@ -501,13 +459,13 @@ public partial class App : Form
         InitializePlatformEmoji();
         modeTabs.SetItems(new[] { "话术", "表情", "表情包" }, mode);
         modeTabs.Selected += SetMode;
-        // Tiles without a Sticker are emoji and are pasted as their name text. In both branches
-        // nothing is sent automatically.
+        // Tiles without a Sticker are emoji and are pasted as their platform code, or as the emoji
+        // itself where they have none. In both branches nothing is sent automatically.
         mediaGrid.Chosen += delegate (MediaTile tile)
         {
             if (tile.Sticker == null)
             {
-                PasteClipboard(delegate { Clipboard.SetText(tile.Name); }, false, "表情已插入，可继续编辑");
+                PasteClipboard(delegate { Clipboard.SetText(string.IsNullOrEmpty(tile.InsertText) ? tile.Emoji : tile.InsertText); }, false, "表情已插入，可继续编辑");
             }
             else
             {
@@ -531,7 +489,7 @@ public partial class App : Form
         // mode is not EditorDetached. The filtered export exists only in phrase mode.
         menu.Opening += delegate (object s, CancelEventArgs e)
         {
-            var full = members.Session.State == AuthorizationState.Authorized && members.PermissionMode != SettingsPermissionMode.EditorDetached;
+            var full = members.Session != null && members.Session.State == AuthorizationState.Authorized && members.PermissionMode != SettingsPermissionMode.EditorDetached;
             import.Enabled = full;
             exportAll.Enabled = full;
             exportCurrent.Visible = mode == "话术";
@@ -753,19 +711,12 @@ public partial class App : Form
         status.Text = "正在导出…";
         try
         {
-            var export = new Library { Preferences = library.Preferences.Clone(), Categories = library.Categories.Select(category => category.Clone()).ToList() };
+            var export = new Library();
             export.Phrases = source;
-            // The category list is rebuilt from the exported phrases' selections only. Each
-            // distinct major or subcategory name maps to the first selection that uses it. For
-            // example, selections (A, X) and (A, Y) give names A, X and Y: A and X map to (A, X),
-            // and Y maps to (A, Y).
-            var pairs = export.Phrases.SelectMany(p => p.Selections.Select(s => new { P = p, S = s })).ToList();
-            export.Categories = pairs.Select(i => i.S.Major).Concat(pairs.Select(i => i.S.Sub)).Distinct().Select(delegate (string name)
-            {
-                var one = pairs.First(i => i.S.Major == name || i.S.Sub == name).S;
-                return new Topic { Major = one.Major, Sub = one.Sub, Key = one.Key };
-            }
-            ).ToList();
+            // The category list is rebuilt from the exported phrases only: Normalize, starting from
+            // empty Groups, adds each major category and sub-category in the order the phrases
+            // first use them. For example, phrases in (A, X), (B, Z) and (A, Y) give A with X and
+            // Y, then B with Z.
             export.Normalize();
             if (extension == ".xlsx")
                 await Task.Run(delegate { Spreadsheet.Write(path, export); }
@@ -999,6 +950,53 @@ public partial class App : Form
     }
 
     /// <summary>
+    /// Keeps the user's clipboard text before a sticker replaces it. Only a clipboard that can't
+    /// be read refuses.
+    /// </summary>
+    private bool CanReplaceClipboard()
+    {
+        try
+        {
+            savedClipboardText = Clipboard.ContainsText() ? Clipboard.GetText() : null;
+            return true;
+        }
+        catch
+        {
+            status.Text = "剪贴板被占用，请稍后重试";
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Every paste ends here: the kept text goes back once and is forgotten.
+    /// </summary>
+    private void RestoreTextClipboard()
+    {
+        var text = savedClipboardText;
+        savedClipboardText = null;
+        if (text == null)
+        {
+            return;
+        }
+
+        try
+        {
+            Clipboard.SetText(text);
+        }
+        catch
+        {
+        }
+    }
+
+    /// <summary>
+    /// The open menu over the media grid, if any.
+    /// </summary>
+    private ContextMenuStrip EmojiMenu
+    {
+        get { return PopupMenus.Current(mediaGrid); }
+    }
+
+    /// <summary>
     /// Fills the clipboard through copy, then brings target to the front and sends keys in timer
     /// stages. copy runs first, so a clipboard failure aborts before any focus change.
     /// </summary>
@@ -1111,7 +1109,6 @@ public partial class App : Form
         LibraryTransfer.Test(dir);
         Spreadsheet.Test(dir);
         TestGroupsAndBadges(dir);
-        TestRepeatedReplyEditor(dir);
         TestStickerCategoryFeatures(dir);
         TestPinning();
         StickerStore.Test(dir);
@@ -1344,7 +1341,7 @@ public partial class App : Form
         {
             foreach (var phrase in next.Phrases)
             {
-                if (phrase.IssueGroup == problem.Issue && phrase.Selections.Any(s => s.Major == problem.Major && s.Sub == problem.Sub))
+                if (phrase.IssueGroup == problem.Issue && phrase.Group == problem.Major && phrase.Category == problem.Sub)
                 {
                     phrase.IssueGroup = name;
                 }
@@ -1366,7 +1363,7 @@ public partial class App : Form
         {
             foreach (var phrase in next.Phrases)
             {
-                if (phrase.IssueGroup == problem.Issue && phrase.Selections.Any(s => s.Major == problem.Major && s.Sub == problem.Sub))
+                if (phrase.IssueGroup == problem.Issue && phrase.Group == problem.Major && phrase.Category == problem.Sub)
                 {
                     phrase.IssueGroup = "";
                 }

@@ -95,7 +95,7 @@ public static class LibraryTransfer
         // seen starts with every destination key and also receives each added key, so duplicates
         // inside the source itself are caught as well. Ordinal comparison means phrases differing
         // only in case stay distinct.
-        var summary = new MergeSummary(); var seen = new HashSet<string>(destination.Phrases.Select(Key), StringComparer.Ordinal);
+        var summary = new MergeSummary { Data = destination }; var seen = new HashSet<string>(destination.Phrases.Select(Key), StringComparer.Ordinal);
         foreach (var incoming in source.Groups)
         {
             // Groups match by exact name; a missing group is created empty and then filled with
@@ -290,3 +290,12 @@ public static class LibraryTransfer
         Console.WriteLine("PASS XML/CSV roundtrip, quotes/newlines, duplicates, empty categories, invalid rows, XML DTD rejection");
     }
 }
+
+/// <summary>
+/// What a read produced: the library built from the file, and how many rows were left out.
+/// </summary>
+public class ImportData { public Library Data = new Library(); public int Invalid; }
+/// <summary>
+/// Counts from Merge, with Data the destination library the phrases were merged into.
+/// </summary>
+public class MergeSummary { public int Groups, Subcategories, Duplicates, Added; public Library Data; }

@@ -65,6 +65,18 @@ internal static class PopupMenus
         return menu;
     }
 
+    /// <summary>
+    /// Shows a menu the caller keeps, such as the shared "more" menu, at a screen point; the menu
+    /// stays the caller's and is not rebuilt.
+    /// </summary>
+    public static ContextMenuStrip Show(Control owner, ContextMenuStrip menu, Point screen)
+    {
+        if (owner.IsDisposed || !owner.IsHandleCreated) return null;
+        if (menu.Visible) menu.Close();
+        menu.Show(screen);
+        return menu;
+    }
+
     public static ToolStripMenuItem Add(ContextMenuStrip menu, Control owner, string text, Action action)
     {
         var item = new ToolStripMenuItem(text);

@@ -148,6 +148,26 @@ public class Sheet : Form
 
     public Sheet() { DoubleBuffered = true; FormBorderStyle = FormBorderStyle.None; }
 
+    /// <summary>
+    /// Asks for a name: the trimmed text when 确定 is pressed, null when the sheet is closed any
+    /// other way.
+    /// </summary>
+    public static string Prompt(IWin32Window owner, string title, string label, string initial)
+    {
+        using (Sheet dialog = new Sheet { Text = title, ClientSize = new Size(340, 140), StartPosition = FormStartPosition.CenterParent, Font = Ui.Body })
+        {
+            dialog.Controls.Add(new Label { Text = label, Left = 20, Top = 12, Width = 300 });
+            TextBox input = new TextBox { Text = initial, Left = 20, Top = 44, Width = 300, MaxLength = 30 };
+            dialog.Controls.Add(input);
+            ActionButton ok = new ActionButton { Text = "确定", Accent = true, Left = 240, Top = 90, Width = 80, Height = 32 };
+            ok.Click += (s, e) => dialog.DialogResult = DialogResult.OK;
+            dialog.Controls.Add(ok);
+            dialog.AcceptButton = ok;
+            dialog.Shown += (s, e) => { input.Focus(); input.SelectAll(); };
+            return dialog.ShowDialog(owner) == DialogResult.OK ? input.Text.Trim() : null;
+        }
+    }
+
     // 去掉系统标题栏、可调边框和对话框边框。
     protected override CreateParams CreateParams
     {

@@ -21,8 +21,9 @@ using System.Xml.Serialization;
 /// Id holds the lowercase hex SHA-256 of the file content, File holds that hash plus the extension,
 /// and Gif is set when the decoded raw format is GIF.
 /// </summary>
-public class Sticker { public string Id = "", Name = "", File = "", Category = "未分类"; public bool Gif; }
+public class Sticker { public string Id = "", Name = "", File = "", Category = "未分类", Keywords = ""; public bool Gif; }
 public class StickerLibrary {
+        public const string Unclassified = "未分类";
         public List<string> Categories = new List<string> { "未分类" };
         public List<Sticker> Items = new List<Sticker>();
         public void Normalize() {
@@ -42,13 +43,22 @@ public class StickerLibrary {
         /// New lists and new Sticker objects let Add change the copy without touching the caller's
         /// library.
         /// </summary>
-        public StickerLibrary Clone() { return new StickerLibrary { Categories = new List<string>(Categories), Items = Items.Select(s => new Sticker { Id=s.Id, Name=s.Name, File=s.File, Gif=s.Gif, Category=s.Category }).ToList() }; }
+        public StickerLibrary Clone() { return new StickerLibrary { Categories = new List<string>(Categories), Items = Items.Select(s => new Sticker { Id=s.Id, Name=s.Name, File=s.File, Gif=s.Gif, Category=s.Category, Keywords=s.Keywords }).ToList() }; }
         /// <summary>
-        /// Names are compared exactly, without trimming, and an invalid or repeated name throws
-        /// InvalidOperationException.
+        /// Names are compared exactly, without trimming; a missing (cancelled), invalid or repeated
+        /// name changes nothing and gives false.
         /// </summary>
-        public void AddCategory(string name) { if (string.IsNullOrWhiteSpace(name) || name == "全部" || name == "全部表情包" || Categories.Contains(name)) throw new InvalidOperationException("分类名称重复或无效。"); Categories.Add(name); }
-        public void RenameCategory(string old, string name) { if (old == "未分类") throw new InvalidOperationException("未分类为系统默认分类。"); if (string.IsNullOrWhiteSpace(name) || name == "全部" || name == "全部表情包" || Categories.Contains(name)) throw new InvalidOperationException("分类名称重复或无效。"); Categories[Categories.IndexOf(old)] = name; foreach (var item in Items.Where(x => x.Category == old)) item.Category = name; }
+        public bool AddCategory(string name) { if (string.IsNullOrWhiteSpace(name) || name == "全部" || name == "全部表情包" || Categories.Contains(name)) return false; Categories.Add(name); return true; }
+        public bool RenameCategory(string old, string name) { if (old == "未分类") throw new InvalidOperationException("未分类为系统默认分类。"); if (string.IsNullOrWhiteSpace(name) || name == "全部" || name == "全部表情包" || Categories.Contains(name)) return false; Categories[Categories.IndexOf(old)] = name; foreach (var item in Items.Where(x => x.Category == old)) item.Category = name; return true; }
+        /// <summary>
+        /// The name as Normalize stores it.
+        /// </summary>
+        public string NormalizedName(string name) { return (name ?? "").Trim(); }
+        public List<Sticker> AssetsIn(string category) { return Items.Where(x => x.Category == category).ToList(); }
+        /// <summary>
+        /// Moves the category to the front of Categories, so the most recently chosen comes first.
+        /// </summary>
+        public void PromoteStickerCategory(string category) { if (Categories.Remove(category)) Categories.Insert(0, category); }
         /// <summary>
         /// Items are moved to "未分类" before the category itself is removed.
         /// </summary>
@@ -113,6 +123,15 @@ public class StickerStore {
         if (result.Added > 0) Save(result.Data); return result;
     }
     /// <summary>
+    /// The original's path, for a paste as a file; a bad name or a missing file throws.
+    /// </summary>
+    public string FileForClipboard(Sticker sticker) { var path = Original(sticker.File); if (!File.Exists(path)) throw new FileNotFoundException("原图已丢失，请重新添加。", path); return path; }
+    public byte[] ImageBytes(Sticker sticker) { return File.ReadAllBytes(FileForClipboard(sticker)); }
+    /// <summary>
+    /// Decodes from the bytes, so the returned bitmap holds no file open.
+    /// </summary>
+    public Bitmap Bitmap(Sticker sticker) { using (var stream = new MemoryStream(ImageBytes(sticker))) using (var image = Image.FromStream(stream)) return new Bitmap(image); }
+    /// <summary>
     /// Self-check that imports one PNG twice expecting one addition and one duplicate, deletes the
     /// original and expects a repair, then reloads the index. It also confirms "..\bad.png" is
     /// rejected and that an imported GIF's stored bytes equal its input, throwing at the first
@@ -120,7 +139,7 @@ public class StickerStore {
     /// </summary>
     public static void Test(string dir) { var store=new StickerStore(Path.Combine(dir, "media")); string sample=Path.Combine(dir,"sample.png"); using (var b=new Bitmap(32,32)) { using (var g=Graphics.FromImage(b)) g.Clear(Color.CornflowerBlue); b.Save(sample,ImageFormat.Png); } var lib=new StickerLibrary(); var result=store.Add(lib,new[]{sample,sample},null); if(result.Added!=1||result.Duplicates!=1||result.Errors.Count!=0) throw new Exception("Sticker import"); var original=store.Original(result.Data.Items[0].File); File.Delete(original); var repaired=store.Add(result.Data,new[]{sample},null); if(repaired.Repaired!=1||!File.Exists(original)) throw new Exception("Sticker repair"); File.Delete(sample); var loaded=store.Load(); if(loaded.Items.Count!=1||!File.Exists(store.Original(loaded.Items[0].File))||!File.Exists(store.Thumb(loaded.Items[0].Id))) throw new Exception("Sticker owned storage"); bool rejected=false; try{store.Original(@"..\bad.png");}catch(InvalidDataException){rejected=true;} if(!rejected) throw new Exception("Sticker path containment"); string gif=Path.Combine(dir,"sample.gif"); byte[] gif89a=Convert.FromBase64String("R0lGODlhAQABAIAAAAAAAP///yH5BAEAAAAALAAAAAABAAEAAAIBRAA7"); File.WriteAllBytes(gif,gif89a); var gifResult=store.Add(loaded,new[]{gif},null); var gifItem=gifResult.Data.Items.FirstOrDefault(x=>x.Gif); if(gifItem==null||!File.ReadAllBytes(store.Original(gifItem.File)).SequenceEqual(gif89a)) throw new Exception("GIF original preservation"); Console.WriteLine("PASS sticker import, hash duplicates, thumbnail, owned image copy, path containment"); }
 }
-public class MediaTile { public string Id, Name, Emoji, Thumb, InsertText, Platform; public Sticker Sticker; }
+public class MediaTile { public string Id, Name, Emoji, Thumb, InsertText, Platform, Keywords = ""; public Sticker Sticker; }
 /// <summary>
 /// Each entry is an emoji and space-separated keywords joined by '|'. Tile ids come from the array
 /// position, so reordering the entries changes them.

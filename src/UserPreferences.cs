@@ -1,14 +1,16 @@
 /*
- * Holds two user settings and decides whether the helper should show. The decision rests on which
+ * Holds the user settings saved in ui-options.xml and decides whether the helper should show. The decision rests on which
  * window is in front and on the gap between two window rectangles.
  */
 using System;
 
-// 用户偏好：是否仅在前台时显示，以及收纳样式。
+// 用户偏好：是否仅在前台时显示、收纳样式，以及置顶时是否提前分类。
 public class UserPreferences
 {
     public bool ForegroundOnly;
     public string CollapseStyle = "横向胶囊";
+    public bool AutoPromoteCategories;
+    public int PromotionThreshold = 3;
 }
 
 // 前台窗口判断及与目标窗口的距离计算。

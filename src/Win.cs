@@ -5,11 +5,22 @@
  * reports a window rectangle, and Key and Press build and send synthetic keystrokes.
  */
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Text;
 
 internal static class Win {
+    public const uint EVENT_SYSTEM_FOREGROUND = 0x0003;
+    public const uint EVENT_SYSTEM_MINIMIZESTART = 0x0016;
+    public const uint EVENT_SYSTEM_MINIMIZEEND = 0x0017;
+    public const uint EVENT_OBJECT_DESTROY = 0x8001;
+    public const uint EVENT_OBJECT_HIDE = 0x8003;
+    public const uint EVENT_OBJECT_LOCATIONCHANGE = 0x800B;
+    public const int SW_MINIMIZE = 6;
+    public const int SW_RESTORE = 9;
+    public const uint SWP_NOACTIVATE = 0x0010;
+
     [StructLayout(LayoutKind.Sequential)]
     public struct Rect {
         public int left, top, right, bottom;
@@ -139,6 +150,18 @@ internal static class Win {
     public static bool Press(params Input[] input) {
         return SendInput((uint)input.Length, input,
             Marshal.SizeOf(typeof(Input))) == input.Length;
+    }
+
+    /// <summary>
+    /// The visible top-level windows in the order EnumWindows reports them.
+    /// </summary>
+    public static List<IntPtr> VisibleWindows() {
+        var windows = new List<IntPtr>();
+        EnumWindows(delegate (IntPtr h, IntPtr l) {
+            if (IsWindowVisible(h)) windows.Add(h);
+            return true;
+        }, IntPtr.Zero);
+        return windows;
     }
 
     public static string Title(IntPtr h) {

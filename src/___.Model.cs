@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
 
@@ -18,6 +19,7 @@ public class Phrase {
   public string Title = "";
   public string Content = "";
   public bool Pinned;
+  public int SortOrder;
   [XmlIgnore] public string CategoryKey = "";
   [XmlIgnore] public string IssueKey = "";
   [XmlIgnore] public string DisplayText = "";
@@ -42,7 +44,12 @@ public class Phrase {
   /// <summary>
   /// The derived fields are copied as well, so a clone doesn't need Index to be run again.
   /// </summary>
-  public Phrase Clone() { return new Phrase { Group = Group, Category = Category, Title = Title, Content = Content, Pinned = Pinned, SearchKey = SearchKey, IssueGroup = IssueGroup, BadgeText = BadgeText, BadgeColor = BadgeColor, DisplayText = DisplayText, BadgeFill = BadgeFill, CategoryKey = CategoryKey, IssueKey = IssueKey }; }
+  /// <summary>
+  /// The title the editor saves: the badge, if any, then the content's first line cut to 30
+  /// characters, so "会员" and "您好\n请问" give "会员 · 您好".
+  /// </summary>
+  public static string TitleFor(string content, string badge) { string line = (content ?? "").Trim().Split('\n')[0].Trim(); if (line.Length > 30) line = line.Substring(0, 30) + "…"; return string.IsNullOrWhiteSpace(badge) ? line : badge.Trim() + " · " + line; }
+  public Phrase Clone() { return new Phrase { Group = Group, Category = Category, Title = Title, Content = Content, Pinned = Pinned, SortOrder = SortOrder, SearchKey = SearchKey, IssueGroup = IssueGroup, BadgeText = BadgeText, BadgeColor = BadgeColor, DisplayText = DisplayText, BadgeFill = BadgeFill, CategoryKey = CategoryKey, IssueKey = IssueKey }; }
 }
 public class Topic {
   public string Name = "";
@@ -89,6 +96,25 @@ public class Library {
     if (minor == null) Groups.RemoveAll(g => g.Name == major);
     else Groups.First(g => g.Name == major).Children.Remove(minor);
   }
+
+  /// <summary>
+  /// Once the phrase's sub-category holds threshold pinned phrases, its major category moves to the
+  /// front of Groups and the sub-category to the front of its Children.
+  /// </summary>
+  public void PromoteCategory(Phrase phrase, int threshold) {
+    if (Phrases.Count(p => p.Pinned && p.Group == phrase.Group && p.Category == phrase.Category) < threshold) return;
+    Topic group = Groups.First(g => g.Name == phrase.Group);
+    Groups.Remove(group); Groups.Insert(0, group);
+    group.Children.Remove(phrase.Category); group.Children.Insert(0, phrase.Category);
+  }
+  /// <summary>
+  /// Refuses an import that holds no phrase to add, naming where it came from.
+  /// </summary>
+  public static void ValidateImport(Library data, string label) { if (data.Phrases.Count == 0) throw new InvalidDataException(label + " 中没有可导入的话术。"); }
+  /// <summary>
+  /// Takes the groups and phrases of a merged import; called on the clone that Commit saves.
+  /// </summary>
+  public void ApplyImportedLibrary(Library merged) { Groups = merged.Groups; Phrases = merged.Phrases; }
 
   public static Library Fresh() {
     Library lib = new Library();
