@@ -117,14 +117,14 @@ public partial class App:Form {
   foreach(int h in new[]{55,43,35,47,38,34,28}){int height=h;root.RowStyles.Add(new RowStyle(SizeType.Absolute,height));}
   root.RowStyles.Add(new RowStyle(SizeType.Percent,100));root.RowStyles.Add(new RowStyle(SizeType.Absolute,41));root.RowStyles.Add(new RowStyle(SizeType.Absolute,18));
   var header=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty};root.Controls.Add(header);
-  var brand=new Brand{Left=0,Top=0,Width=195,Height=54};header.Controls.Add(brand);brand.SendToBack();
+  var brand=new Brand{Left=0,Top=0,Width=195,Height=54};header.Controls.Add(brand);
   // A left-button press on the brand or the empty header starts a native window drag, since the
   // form has no title bar.
   brand.MouseDown+=delegate(object s,MouseEventArgs e){if(e.Button==MouseButtons.Left)Win.DragWindow(Handle);};header.MouseDown+=delegate(object s,MouseEventArgs e){if(e.Button==MouseButtons.Left)Win.DragWindow(Handle);};
   var close=Button("",27);close.Glyph="close";close.Quiet=true;close.Height=28;close.Top=14;header.Controls.Add(close);close.Click+=delegate{Close();};tips.SetToolTip(close,"关闭话术宝");
   var shrink=Button("",27);shrink.Glyph="collapse";shrink.Quiet=true;shrink.Height=28;shrink.Top=14;header.Controls.Add(shrink);shrink.Click+=delegate{Collapse();};tips.SetToolTip(shrink,"收起为悬浮胶囊");
   var snap=Button("",27);snap.Glyph="magnet";snap.Quiet=true;snap.Height=28;snap.Top=14;header.Controls.Add(snap);snap.Click+=delegate{SnapNearest();};tips.SetToolTip(snap,"吸附最近窗口：拖到目标旁边后点击，绑定后固定窗口");
-  var more=Button("",27);more.Glyph="more";more.Quiet=true;more.Height=28;more.Top=14;header.Controls.Add(more);
+  var more=Button("",27);more.Glyph="more";more.Quiet=true;more.Height=28;more.Top=14;header.Controls.Add(more);more.BringToFront();
   // The buttons are placed from the right edge in 31-pixel steps. With a header width of 286,
   // close sits at 258, shrink at 227, snap at 196 and more at 165.
   header.Layout+=delegate{int x=header.Width-28;close.Left=x;x-=31;shrink.Left=x;x-=31;snap.Left=x;x-=31;more.Left=x;};

@@ -31,7 +31,12 @@ static class Gui
         // Main and RuntimeErrors keep their data under LocalApplicationData, which Mono takes from
         // XDG_DATA_HOME: pointing it at the scratch root keeps the tests out of the user's folder.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data-home"));
-        var thread = new Thread(delegate () { foreach (var action in Work.GetConsumingEnumerable()) action(); }) { IsBackground = true };
+        // Errors in event handlers reach the test instead of Mono's error dialog.
+        var thread = new Thread(delegate ()
+        {
+            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.ThrowException);
+            foreach (var action in Work.GetConsumingEnumerable()) action();
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         AppDomain.CurrentDomain.ProcessExit += delegate { if (server != null && !server.HasExited) server.Kill(); };
@@ -127,7 +132,7 @@ static class Gui
     /// </summary>
     public static bool FileDialog(Form form, string names)
     {
-        if (!form.GetType().FullName.Contains("FileDialog")) return false;
+        if (!All(form).Any(c => c.GetType().Name == "MWFFileView")) return false;
         Find<ComboBox>(form, c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = names;
         Find<Button>(form, b => b.Text == "Open" || b.Text == "Save" || b.Text == "打开" || b.Text == "保存").PerformClick();
         return true;
