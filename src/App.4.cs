@@ -156,7 +156,7 @@ public partial class App : Form
         // The category is added to a clone and saved first; if saving fails the method stops, so
         // stickerCategory never names an unsaved category.
         if (!stickerLibrary.Categories.Contains(destination)) { StickerLibrary next=stickerLibrary.Clone(); next.AddCategory(destination); if (!SaveStickerLibrary(next)) return; }
-        stickerCategory = destination; RefreshStickerCategories(); SetMode("表情包"); AddStickers();
+        stickerCategory = destination; RefreshStickerCategories(); SetMode("表情包"); AddStickers(destination);
     }
 
     string PreferencesFile { get { return Path.Combine(store.DirectoryPath,"ui-options.xml"); } }

@@ -737,10 +737,10 @@ public partial class App : Form
 
     /// <summary>
     /// The store adds the chosen images from a snapshot of stickerLibrary on a pool thread, putting
-    /// new stickers into the 未分类 category. The field is replaced only after Add returns, then the
+    /// new stickers into the given category, 未分类 unless one is named. The field is replaced only after Add returns, then the
     /// view switches to stickers.
     /// </summary>
-    private async void AddStickers()
+    private async void AddStickers(string category = "未分类")
     {
         if (!ReadyForIO())
             return;
@@ -759,7 +759,7 @@ public partial class App : Form
             var added = await Task.Run(
                 delegate
                 {
-                    return stickerStore.Add(original, paths, null, "未分类");
+                    return stickerStore.Add(original, paths, null, category);
                 }
             );
             stickerLibrary = added.Data;
