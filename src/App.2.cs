@@ -184,7 +184,7 @@ public partial class App:Form {
   // lines up with the capsule and the top sits 62 px higher, both clamped to the working area. For
   // example, with the capsule's Right at 1500, a width of 320 and a working area right edge of
   // 1920, Left becomes min(1180, 1600) = 1180.
-  collapseWidget=new Capsule{Dock=DockStyle.Fill};collapseWidget.Expand+=Expand;collapseWidget.Drag+=delegate{if(following)StopFollow("已暂停跟随");Win.DragWindow(Handle);Rectangle work=Screen.FromControl(this).WorkingArea;expandedBounds.Location=new Point(Math.Max(work.Left,Math.Min(Right-expandedSize.Width,work.Right-expandedSize.Width)),Math.Max(work.Top,Math.Min(Top-62,work.Bottom-expandedSize.Height)));};collapseWidget.ContextMenuStrip=menu;tab.Controls.Add(collapseWidget);Controls.Add(tab);
+  collapseWidget=new Capsule{Dock=DockStyle.Fill};collapseWidget.Expand+=Expand;collapseWidget.Drag+=delegate{if(following)StopFollow("已暂停跟随");Win.DragWindow(Handle);Rectangle now=Win.Bounds(Handle),work=Screen.FromRectangle(now).WorkingArea;expandedBounds.Location=new Point(Math.Max(work.Left,Math.Min(now.Right-expandedSize.Width,work.Right-expandedSize.Width)),Math.Max(work.Top,Math.Min(now.Top-62,work.Bottom-expandedSize.Height)));};collapseWidget.ContextMenuStrip=menu;tab.Controls.Add(collapseWidget);Controls.Add(tab);
   tips.SetToolTip(collapseWidget,"点击展开 · 拖动移动");
   // followTimer stops itself before FollowTarget runs, so each start gives exactly one pass.
   // healthTimer calls TargetGone once the bound handle is no longer a window.

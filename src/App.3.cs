@@ -562,9 +562,10 @@ public partial class App : Form
         bool changed = Bounds.X != pos.X || Bounds.Y != pos.Y || Size != pos.Size;
         if (changed)
         {
-            // Passing -1 or -2 as the insert-after handle keeps the current topmost state while
-            // moving, and no-activate keeps focus on the chat window.
-            Win.SetWindowPos(Handle, TopMost ? new IntPtr(-1) : new IntPtr(-2), pos.X, pos.Y, pos.Width, pos.Height, Win.SWP_NOACTIVATE);
+            // Setting Bounds moves the panel without activating it, so focus stays on the chat
+            // window, and leaves its topmost state as it is. The form makes the move itself, so it
+            // is not taken for a move by the user, which would pause following.
+            Bounds = pos;
             Repositions++;
         }
         string message = squeezed ? "空间不足，靠屏幕边缘 · 可暂停摆放" : "已跟随" + (left ? "左侧" : "右侧") + " · 拖动可暂停";

@@ -19,7 +19,6 @@ internal static class Win {
     public const uint EVENT_OBJECT_LOCATIONCHANGE = 0x800B;
     public const int SW_MINIMIZE = 6;
     public const int SW_RESTORE = 9;
-    public const uint SWP_NOACTIVATE = 0x0010;
 
     [StructLayout(LayoutKind.Sequential)]
     public struct Rect {
