@@ -217,13 +217,13 @@ public partial class App : Form
     /// </summary>
     private bool DeleteCategory(CategoryChoice selection, Form owner)
     {
-        int count = library.Phrases.Count(p => p.Group == selection.Group && p.Category == selection.Sub);
+        int count = library.Phrases.Count(p => p.Group == selection.Group && (selection.Sub == null || p.Category == selection.Sub));
         CategoryChoice destination = null;
         if (count > 0)
         {
             // The category being deleted is left out of the targets; if nothing else exists, the
             // deletion is refused so no reply is lost.
-            var choices = Choices().Where(x => !(x.Group == selection.Group && x.Sub == selection.Sub)).ToList();
+            var choices = Choices().Where(x => !(x.Group == selection.Group && (selection.Sub == null || x.Sub == selection.Sub))).ToList();
             if (choices.Count == 0)
             {
                 MessageBox.Show(owner, "此类目下有话术，请先新建另一个小类，以便迁移这些话术。");
@@ -246,7 +246,7 @@ public partial class App : Form
         }
         else if (MessageBox.Show(owner, "删除「" + (selection.Sub ?? selection.Group) + "」？", "删除类目", MessageBoxButtons.YesNo) != DialogResult.Yes) return false;
         return Commit(updated => {
-            List<Phrase> affected = updated.Phrases.Where(p => p.Group == selection.Group && p.Category == selection.Sub).ToList();
+            List<Phrase> affected = updated.Phrases.Where(p => p.Group == selection.Group && (selection.Sub == null || p.Category == selection.Sub)).ToList();
             if (destination != null)
             {
                 // Moved replies go after the destination's highest SortOrder, or after 0 when it

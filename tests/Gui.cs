@@ -88,20 +88,30 @@ static class Gui
     /// <summary>
     /// Answers every modal window the program opens while the returned scope lives: each Sheet
     /// as it is shown, and other forms (message boxes, file and colour dialogs) from a timer.
-    /// The handler gets the form and returns true once it has dealt with it.
+    /// The handler gets the form and returns true once it has dealt with it; what it throws is
+    /// thrown again when the scope ends.
     /// </summary>
     public static IDisposable Answer(Func<Form, bool> handler)
     {
         var handled = new HashSet<Form>();
+        Exception failure = null;
+        // A handler that throws closes its form, so the test fails at once instead of waiting.
         Action<Form> offer = delegate (Form form)
         {
-            if (!handled.Contains(form) && form.Visible && handler(form)) handled.Add(form);
+            if (handled.Contains(form) || !form.Visible) return;
+            try { if (handler(form)) handled.Add(form); }
+            catch (Exception e) { failure = failure ?? e; handled.Add(form); form.Close(); }
         };
         Sheet.PreviewHook = delegate (Sheet sheet) { sheet.BeginInvoke((MethodInvoker)delegate { offer(sheet); }); };
         var timer = new System.Windows.Forms.Timer { Interval = 60 };
         timer.Tick += delegate { foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) if (!(form is Sheet) && form.Modal) offer(form); };
         timer.Start();
-        return new Scope(delegate { timer.Dispose(); Sheet.PreviewHook = null; });
+        return new Scope(delegate
+        {
+            timer.Dispose();
+            Sheet.PreviewHook = null;
+            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+        });
     }
 
     sealed class Scope : IDisposable
