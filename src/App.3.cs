@@ -384,7 +384,7 @@ public partial class App : Form
             }
             if (original != null)
             {
-                var remove = Button("删除", 74); remove.Location = new Point(22, 541); dialog.Controls.Add(remove);
+                var remove = Button("删除", 74); remove.Location = new Point(22, 541); dialog.Controls.Add(remove); remove.BringToFront();
                 remove.Click += delegate {
                     // Deletes the row at originalIndex in the clone, and the dialog closes only
                     // when the user confirmed and the commit succeeded.

@@ -263,7 +263,13 @@ public class PhraseJobs
                 Dialogs(() => MenuItem(list, 1, "编辑 / 删除"), f => { Body(f).Text = "已改写"; return "保存"; });
                 saved = Saved(dir).Phrases;
                 Assert.Equal(new[] { "已改写", "已改写", "8" }, new[] { saved[0].Content, saved[0].Title, saved.Count.ToString() });
-                Assert.Equal(new[] { "编辑话术", "话术宝" }, Dialogs(() => MenuItem(list, 1, "编辑 / 删除"), f => "删除"));
+                Assert.Equal(new[] { "编辑话术", "话术宝" }, Dialogs(() => MenuItem(list, 1, "编辑 / 删除"), delegate (Form f)
+                {
+                    // A click lands on whatever the layout shows at the button's centre.
+                    var remove = Gui.Find<Button>(f, b => b.Text == "删除");
+                    Assert.Same(remove, f.GetChildAtPoint(new Point(remove.Left + remove.Width / 2, remove.Top + remove.Height / 2)));
+                    return "删除";
+                }));
                 Assert.Equal(7, Saved(dir).Phrases.Count(p => p.Content != "已改写"));
 
                 // ＋ on the 订单物流 header opens the editor on that category.
