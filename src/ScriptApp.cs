@@ -25,13 +25,13 @@ internal static class BadgeColors {
     /// </summary>
     public static Color Parse(string value) { return Cache.GetOrAdd(Normalize(value), ColorTranslator.FromHtml); }
     /// <summary>
-    /// Weighted brightness example: Default gives 34*.299+184*.587+50*.114≈123.9, not above 175, so
-    /// white text.
-    /// </summary>
-    /// <summary>
     /// The "#RRGGBB" form that Normalize keeps, so a picked colour is saved as it is shown.
     /// </summary>
     public static string Hex(Color value) { return "#" + value.R.ToString("X2") + value.G.ToString("X2") + value.B.ToString("X2"); }
+    /// <summary>
+    /// Weighted brightness example: Default gives 34*.299+184*.587+50*.114≈123.9, not above 175, so
+    /// white text.
+    /// </summary>
     public static Color Text(Color value) { return value.R * .299 + value.G * .587 + value.B * .114 > 175 ? Color.FromArgb(35, 46, 61) : Color.White; }
 }
 /// <summary>
