@@ -436,7 +436,7 @@ public partial class App : Form
     /// <summary>
     /// Gives the user time to switch to the chat window and then binds whatever window is in the
     /// foreground. Ticks take remaining from 3 to 2 and 1, updating the text, and at 0 the timer
-    /// stops and the bind is tried once.
+    /// stops, is disposed and the bind is tried once.
     /// </summary>
     private void BindCountdown()
     {
@@ -446,7 +446,7 @@ public partial class App : Form
         timer.Tick += delegate {
             remaining--;
             if (remaining > 0) { status.Text = "请切到聊天窗口，" + remaining + " 秒后绑定"; return; }
-            timer.Stop();
+            timer.Stop(); timer.Dispose();
             IntPtr foreground = Win.GetForegroundWindow();
             if (Candidate(foreground)) Bind(foreground); else status.Text = "绑定失败，请稍后重试";
         };

@@ -303,13 +303,14 @@ public partial class App : Form
         // bracketed codes.
         foreach(string category in new[]{"通用表情","微信表情","抖音表情","小红书表情"}) { var items=PlatformEmoji.Get(category); if(items.Count<16) throw new Exception("Platform emoji list"); if(category!="通用表情" && items.Any(i=>string.IsNullOrEmpty(i.InsertText)||!i.InsertText.StartsWith("["))) throw new Exception("Native code insertion data"); }
         if(ForegroundPolicy.ShouldShow(true,true,false,false) || !ForegroundPolicy.ShouldShow(true,true,true,false) || !ForegroundPolicy.ShouldShow(true,true,false,true)) throw new Exception("Foreground switch truth table");
-        string handlesFile=Path.Combine(directory,"mock-handles.txt");
+        string handlesFile=Path.Combine(directory,"mock-handles.txt"); File.Delete(handlesFile);
         // The mock receives the handles file path and this process's ID.
         using(Process mock=Process.Start(new ProcessStartInfo{FileName=mockExe,Arguments="\""+handlesFile+"\" "+Process.GetCurrentProcess().Id,UseShellExecute=false}))
         {
-            if(!PumpUntil(()=>File.Exists(handlesFile),2000)) throw new Exception("Mock windows did not start");
-            string[] ids=File.ReadAllLines(handlesFile); IntPtr main=new IntPtr(long.Parse(ids[0])), second=new IntPtr(long.Parse(ids[1]));
+            IntPtr main=IntPtr.Zero, second=IntPtr.Zero;
             try {
+                if(!PumpUntil(()=>File.Exists(handlesFile) && File.ReadAllLines(handlesFile).Length>=2,2000)) throw new Exception("Mock windows did not start");
+                string[] ids=File.ReadAllLines(handlesFile); main=new IntPtr(long.Parse(ids[0])); second=new IntPtr(long.Parse(ids[1]));
                 // Both windows belong to one process yet must stay distinct, and the second must
                 // not count as part of the first's family.
                 uint firstPid,secondPid; Win.GetWindowThreadProcessId(main,out firstPid); Win.GetWindowThreadProcessId(second,out secondPid); if(firstPid!=secondPid || main==second || ForegroundPolicy.TargetFamily(second,main)) throw new Exception("Same-process windows must remain distinct");

@@ -1033,10 +1033,11 @@ public partial class App : Form
         if (Win.IsIconic(destination))
             Win.ShowWindow(destination, 9);
         Win.SetForegroundWindow(destination);
-        // Stage 0 retries SetForegroundWindow every 180 ms until the destination is in front; this
-        // method sets no tick limit on that stage. Stage 1 checks focus again and pastes. The last
+        // Stage 0 retries SetForegroundWindow every 180 ms until the destination is in front, and
+        // gives up after 10 ticks (about 1.8 s). Stage 1 checks focus again and pastes. The last
         // stage presses Enter only when send is true.
         var stage = 0;
+        var tries = 0;
         var delay = new Timer { Interval = 180 };
         // finish disposes the timer, calls RestoreTextClipboard and clears busy on every exit
         // path. The optional suffix is appended after a separator.
@@ -1049,6 +1050,11 @@ public partial class App : Form
                 {
                     stage = 1;
                     delay.Interval = 120;
+                    return;
+                }
+                if (++tries >= 10)
+                {
+                    finish("未插入，目标窗口未能前置");
                     return;
                 }
                 Win.SetForegroundWindow(destination);
@@ -1185,7 +1191,14 @@ public partial class App : Form
     /// </summary>
     private static void TestClipboard(string dir)
     {
-        var previous = Clipboard.GetDataObject();
+        // Each format is copied out now: the object GetDataObject gives reads the clipboard as it
+        // is when asked, which is after the test has overwritten it.
+        var live = Clipboard.GetDataObject();
+        var previous = live == null ? null : new DataObject();
+        if (previous != null)
+        {
+            foreach (var format in live.GetFormats(false)) previous.SetData(format, live.GetData(format));
+        }
 
         try
         {

@@ -134,8 +134,8 @@ public class PhraseList : Control
     protected override void OnResize(EventArgs e) { base.OnResize(e); Configure(); Invalidate(); }
     int At(Point point)
     {
-        // Points over the scroll bar or above the top hit no row.
-        if (point.X > ClientSize.Width - (scroll.Visible ? scroll.Width : 0) || point.Y < 0) return -1;
+        // Points over the scroll bar, above the top or below the bottom hit no row.
+        if (point.X > ClientSize.Width - (scroll.Visible ? scroll.Width : 0) || point.Y < 0 || point.Y >= ClientSize.Height) return -1;
         // Top row plus whole rows down, e.g. value 4 and Y 65 give row 6.
         int at = scroll.Value + point.Y / RowHeight; return at < display.Count ? at : -1;
     }

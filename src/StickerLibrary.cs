@@ -28,9 +28,9 @@ public class StickerLibrary {
         public List<Sticker> Items = new List<Sticker>();
         public void Normalize() {
             if (Categories == null) Categories = new List<string>();
-            // Drops blank entries and the reserved names, then trims and removes duplicates while
+            // Drops blank entries, trims, then drops the reserved names and removes duplicates while
             // keeping first-seen order.
-            Categories = Categories.Where(c => !string.IsNullOrWhiteSpace(c) && c != "全部" && c != "全部表情包").Select(c => c.Trim()).Distinct().ToList();
+            Categories = Categories.Where(c => !string.IsNullOrWhiteSpace(c)).Select(c => c.Trim()).Where(c => c != "全部" && c != "全部表情包").Distinct().ToList();
             if (!Categories.Contains("未分类")) Categories.Insert(0, "未分类");
             foreach (var item in Items) {
                 item.Category = string.IsNullOrWhiteSpace(item.Category) ? "未分类" : item.Category.Trim();

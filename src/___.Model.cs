@@ -71,15 +71,15 @@ public class Library {
   public void AddSub(string major, string name) { Topic group = Groups.First(x => x.Name == major); if (string.IsNullOrWhiteSpace(name) || name == "全部小类" || group.Children.Contains(name)) throw new InvalidOperationException("小类名称重复或无效。"); group.Children.Add(name); }
   /// <summary>
   /// When minor is null the major category is renamed, otherwise the minor. Phrases are retagged to
-  /// match, and renaming to the current name counts as a duplicate and throws.
+  /// match. Blank and reserved names throw, and renaming to the current name counts as a duplicate.
   /// </summary>
   public void Rename(string major, string minor, string name) {
     Topic group = Groups.First(x => x.Name == major);
     if (minor == null) {
-      if (name == "全部问题" || Groups.Any(g => g.Name == name)) throw new InvalidOperationException("大类名称重复或无效。");
+      if (string.IsNullOrWhiteSpace(name) || name == "全部问题" || Groups.Any(g => g.Name == name)) throw new InvalidOperationException("大类名称重复或无效。");
       group.Name = name; foreach (Phrase p in Phrases.Where(p => p.Group == major)) p.Group = name;
     } else {
-      if (name == "全部小类" || group.Children.Contains(name)) throw new InvalidOperationException("小类名称重复或无效。");
+      if (string.IsNullOrWhiteSpace(name) || name == "全部小类" || group.Children.Contains(name)) throw new InvalidOperationException("小类名称重复或无效。");
       group.Children[group.Children.IndexOf(minor)] = name; foreach (Phrase p in Phrases.Where(p => p.Group == major && p.Category == minor)) p.Category = name;
     }
   }

@@ -120,6 +120,17 @@ public class PhraseJobs
                 Press(list, 0, MouseButtons.Left);
                 Assert.Equal(1, Row(list, p => p.Pinned));
 
+                // In the smallest window, a press dragged below the list and released there hits
+                // no row, though rows lie below.
+                app.Height = app.MinimumSize.Height;
+                Gui.Pump(50);
+                var display = (IList)Gui.Get(list, "display");
+                int rows = display.Count, below = list.ClientSize.Height + 5;
+                Assert.True(rows > below / PhraseList.RowHeight);
+                Assert.Empty(Dialogs(() => Gui.Call(list, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 60, below, 0)), f => null));
+                Assert.Equal(rows, display.Count);
+                Assert.Equal(-1, Gui.Get<int>(list, "selected"));
+
                 // A click on the 分销问题 tab, then a sub-category button.
                 var widths = Gui.Get<List<float>>(tabs, "widths");
                 Gui.Call(tabs, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, (int)(widths[0] + widths[1] + 5) - Gui.Get<int>(tabs, "offset"), 10, 0));
@@ -179,8 +190,15 @@ public class PhraseJobs
                     finally { Process.Start("xdotool", "keyup Control_L").WaitForExit(); }
                     Assert.Equal("请松开修饰键后重试", Status(app));
                     Assert.Equal("unchanged", Clipboard.GetText());
+
+                    // The window closes before it comes to the front: the paste gives up and frees the next one.
+                    Press(list, 1, MouseButtons.Left);
+                    other.Kill();
+                    other.WaitForExit();
+                    Assert.True(Gui.Until(() => Status(app) == "已执行粘贴 · 未插入，目标窗口未能前置"), Status(app));
+                    Assert.False(Gui.Get<bool>(app, "busy"));
                 }
-                finally { other.Kill(); }
+                finally { if (!other.HasExited) other.Kill(); }
             }
         });
     }

@@ -69,16 +69,16 @@ public class PhraseRules
         var library = Library.Fresh();
         library.Phrases.Add(new Phrase { Group = "分销问题", Category = "订单物流", Content = "同名小类" });
         library.AddSub("分销问题", "订单物流");
-        // Adding refuses blank names too; renaming checks reserved and repeated names only.
+        // Adding and renaming refuse blank, reserved and repeated names.
         foreach (var name in new[] { "", " ", "全部问题", "自营问题" })
         {
             Assert.Throws<InvalidOperationException>(() => library.AddGroup(name));
-            if (name.Trim() != "") Assert.Throws<InvalidOperationException>(() => library.Rename("分销问题", null, name));
+            Assert.Throws<InvalidOperationException>(() => library.Rename("分销问题", null, name));
         }
         foreach (var name in new[] { "", " ", "全部小类", "商品咨询" })
         {
             Assert.Throws<InvalidOperationException>(() => library.AddSub("自营问题", name));
-            if (name.Trim() != "") Assert.Throws<InvalidOperationException>(() => library.Rename("自营问题", "订单物流", name));
+            Assert.Throws<InvalidOperationException>(() => library.Rename("自营问题", "订单物流", name));
         }
         Assert.Throws<InvalidOperationException>(() => library.Rename("分销问题", null, "分销问题"));
 
