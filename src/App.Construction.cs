@@ -103,8 +103,8 @@ public partial class App:Form {
  /// calls moves controls into rows with other heights.
  /// </summary>
  public App(string dataDir, bool isTest) {
-  bool repairedStore;
-  store=new Store(dataDir);library=store.Load(out repairedStore);
+  bool migrated;
+  store=new Store(dataDir);library=store.Load(out migrated);
   // The default group is used only if it exists, otherwise an empty group means all groups.
   group=library.Groups.Any(g=>g.Name=="自营问题")?"自营问题":"";
   Text="话术宝";Icon=Icon.ExtractAssociatedIcon(Application.ExecutablePath);Font=Ui.Body;ClientSize=new Size(320,730);MinimumSize=new Size(300,520);BackColor=bg=Ui.Canvas;ForeColor=ink=Ui.Ink;TopMost=true;
@@ -178,7 +178,7 @@ public partial class App:Form {
   autoSend.Text="粘贴后自动发送";autoSend.Checked=true;autoSend.AutoSize=false;autoSend.SetBounds(0,0,170,30);control.Controls.Add(autoSend);
   tips.SetToolTip(autoSend,"关闭后只粘贴；开启后会执行回车发送。");
   var collapse=Button("收起",66);collapse.Glyph="collapse";collapse.Quiet=true;collapse.Dock=DockStyle.Right;control.Controls.Add(collapse);collapse.Click+=delegate{Collapse();};
-  status.Dock=DockStyle.Fill;status.ForeColor=Ui.Muted;status.Font=Ui.Small;status.Text=repairedStore?"旧话术已保留在「历史话术」":"点击话术发送 · 右键编辑";status.AutoEllipsis=true;status.Margin=Padding.Empty;root.Controls.Add(status);
+  status.Dock=DockStyle.Fill;status.ForeColor=Ui.Muted;status.Font=Ui.Small;status.Text=migrated?"旧话术已保留在「历史话术」":"点击话术发送 · 右键编辑";status.AutoEllipsis=true;status.Margin=Padding.Empty;root.Controls.Add(status);
   tab=new Panel{Dock=DockStyle.Fill,Visible=false};
   // After the capsule is dragged, the next expanded position is worked out again. The right edge
   // lines up with the capsule and the top sits 62 px higher, both clamped to the working area. For

@@ -198,7 +198,7 @@ public partial class App : Form
         // ignores this process's own windows, records lastExternal for candidate windows only, and
         // starts the timer, so a burst of switches ends in one visibility pass.
         foregroundCallback=delegate(IntPtr hook,uint ev,IntPtr window,int obj,int child,uint thread,uint time)
-        { if(advancedClosing || IsDisposed) return; try{ uint process; Win.GetWindowThreadProcessId(window,out process); if((int)process!=Process.GetCurrentProcess().Id && Candidate(window)) lastExternal=window; if(!foregroundTimer.Enabled) foregroundTimer.Start(); } catch(Exception error){ RuntimeErrors.Log(error,"前台窗口事件"); } };
+        { if(closing || IsDisposed) return; try{ uint process; Win.GetWindowThreadProcessId(window,out process); if((int)process!=Process.GetCurrentProcess().Id && Candidate(window)) lastExternal=window; if(!foregroundTimer.Enabled) foregroundTimer.Start(); } catch(Exception error){ RuntimeErrors.Log(error,"前台窗口事件"); } };
         foregroundTimer.Tick += (s,e)=>{ foregroundTimer.Stop(); ApplyForegroundVisibility(); };
         // With flags 0 the hook is out of context, so callbacks arrive through this thread's
         // message loop. The range covers only the foreground-change event.
@@ -209,9 +209,9 @@ public partial class App : Form
         trayMenu.Items.Add("退出",null,(s,e)=>PopupMenus.Post(this,Close));
         tray=new NotifyIcon{Icon=Icon,Text="话术宝",Visible=true,ContextMenuStrip=trayMenu};
         tray.DoubleClick += (s,e)=>RestoreFromTray();
-        // advancedClosing is set only when no handler cancelled the close, and it turns the hook
+        // closing is set only when no handler cancelled the close, and it turns the hook
         // callback and visibility updates into no-ops during shutdown.
-        FormClosing += (s,e)=>{ if(!e.Cancel) advancedClosing=true; };
+        FormClosing += (s,e)=>{ if(!e.Cancel) closing=true; };
         // The tray icon is hidden before disposal so it does not linger in the notification area.
         FormClosed += (s,e)=>{ if(foregroundHook!=IntPtr.Zero) Win.UnhookWinEvent(foregroundHook); foregroundTimer.Dispose(); tray.Visible=false; tray.ContextMenuStrip=null; tray.Dispose(); trayMenu.Dispose(); };
     }
@@ -234,7 +234,7 @@ public partial class App : Form
     void ApplyForegroundVisibility()
     {
         // Does nothing during closing, before the handle exists or after disposal.
-        if(advancedClosing || !IsHandleCreated || IsDisposed) return;
+        if(closing || !IsHandleCreated || IsDisposed) return;
         // When not following, only a hide caused by the target is undone.
         if(following) FollowTarget(); else if(hiddenForTarget) { hiddenForTarget=false; Show(); }
     }
@@ -264,7 +264,7 @@ public partial class App : Form
         // left becomes true when this form's right edge is nearer the window's left edge than its
         // left edge is to the window's right. Tray text is cut to 63 characters, the NotifyIcon
         // limit.
-        Rectangle target=Win.Bounds(best); left=Math.Abs(Right-target.Left)<Math.Abs(Left-target.Right); Bind(best); StartFollow(); status.Text="已吸附并固定："+ShortTarget(best); if(tray!=null) tray.Text=("话术宝 · "+ShortTarget(best)).Substring(0,Math.Min(63,("话术宝 · "+ShortTarget(best)).Length));
+        Rectangle bestBounds=Win.Bounds(best); left=Math.Abs(Right-bestBounds.Left)<Math.Abs(Left-bestBounds.Right); Bind(best); StartFollow(); status.Text="已吸附并固定："+ShortTarget(best); if(tray!=null) tray.Text=("话术宝 · "+ShortTarget(best)).Substring(0,Math.Min(63,("话术宝 · "+ShortTarget(best)).Length));
     }
     /// <summary>
     /// Three named styles have fixed sizes; every other value, including the default capsule, gets

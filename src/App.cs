@@ -62,7 +62,7 @@ public partial class App : Form
     private Win.EventProc foregroundCallback;
     private NotifyIcon tray;
     private ContextMenuStrip trayMenu;
-    private bool advancedClosing;
+    private bool closing;
     private ResizeGrip resizeGrip;
     /// <summary>
     /// While set, the secondary filter row height is not recalculated, so automatic sizing does not

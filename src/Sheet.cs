@@ -123,22 +123,22 @@ public class Sheet : Form
             };
         }
         // 窗口列表也使用同一套窗口图标和单行行距。
-        foreach (ListBox items2 in items.OfType<ListBox>())
+        foreach (ListBox listBox in items.OfType<ListBox>())
         {
-            items2.BorderStyle = BorderStyle.None;
-            items2.HorizontalScrollbar = false;
-            items2.BackColor = Ui.Canvas;
-            items2.DrawMode = DrawMode.OwnerDrawFixed;
-            items2.ItemHeight = 38;
-            items2.DrawItem += (s, a) =>
+            listBox.BorderStyle = BorderStyle.None;
+            listBox.HorizontalScrollbar = false;
+            listBox.BackColor = Ui.Canvas;
+            listBox.DrawMode = DrawMode.OwnerDrawFixed;
+            listBox.ItemHeight = 38;
+            listBox.DrawItem += (s, a) =>
             {
                 // Out-of-range indices, such as -1 on an empty list, draw nothing.
-                if (a.Index < 0 || a.Index >= items2.Items.Count) return;
+                if (a.Index < 0 || a.Index >= listBox.Items.Count) return;
                 bool selected = (a.State & DrawItemState.Selected) != 0;
                 using (SolidBrush clear = new SolidBrush(Ui.Canvas)) a.Graphics.FillRectangle(clear, a.Bounds);
                 if (selected) Ui.Fill(a.Graphics, new RectangleF(a.Bounds.X + 4, a.Bounds.Y + 2, a.Bounds.Width - 8, a.Bounds.Height - 4), 7, Color.FromArgb(228, 237, 255));
                 Ui.Icon(a.Graphics, "window", new RectangleF(12, a.Bounds.Y + 11, 17, 17), selected ? Ui.Blue : Ui.Muted);
-                Ui.Text(a.Graphics, items2.Items[a.Index].ToString(), Ui.Body, selected ? Ui.Blue : Ui.Ink, new RectangleF(41, a.Bounds.Y, items2.Width - 53, a.Bounds.Height));
+                Ui.Text(a.Graphics, listBox.Items[a.Index].ToString(), Ui.Body, selected ? Ui.Blue : Ui.Ink, new RectangleF(41, a.Bounds.Y, listBox.Width - 53, a.Bounds.Height));
             };
         }
         // The rounded clip uses the size at preparation time, so a later resize keeps the old
@@ -326,8 +326,8 @@ internal sealed class ActivationWindow : Sheet
             if (!System.IO.File.Exists(store.FilePath)) { message.Text = "本机暂时没有已保存的话术。"; return; }
             using (SaveFileDialog save = new SaveFileDialog { Filter = "Excel 表格 (*.xlsx)|*.xlsx", FileName = "话术备份.xlsx" })
             {
-                bool loadWarning;
-                if (save.ShowDialog(this) == DialogResult.OK) { Spreadsheet.Write(save.FileName, store.Load(out loadWarning)); message.Text = "已有话术已导出。"; }
+                bool migrated;
+                if (save.ShowDialog(this) == DialogResult.OK) { Spreadsheet.Write(save.FileName, store.Load(out migrated)); message.Text = "已有话术已导出。"; }
             }
         }
         catch { message.Text = "导出失败，请检查文件是否被占用或目录权限。"; }

@@ -82,7 +82,7 @@ public class StickerStore {
         /// 8,388,608 characters. Every entry is passed through Original and Thumb, so one malformed
         /// entry fails the whole load.
         /// </summary>
-        public StickerLibrary Load() { if (!File.Exists(index)) return new StickerLibrary(); using (var reader = XmlReader.Create(index, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 8388608 })) { var o = (StickerLibrary)new XmlSerializer(typeof(StickerLibrary)).Deserialize(reader); if (o == null || o.Items == null) throw new InvalidDataException("表情包索引不完整。"); o.Normalize(); foreach (var s in o.Items) { Original(s.File); Thumb(s.Id); } return o; } }
+        public StickerLibrary Load() { if (!File.Exists(index)) return new StickerLibrary(); using (var reader = XmlReader.Create(index, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 8388608 })) { var library = (StickerLibrary)new XmlSerializer(typeof(StickerLibrary)).Deserialize(reader); if (library == null || library.Items == null) throw new InvalidDataException("表情包索引不完整。"); library.Normalize(); foreach (var s in library.Items) { Original(s.File); Thumb(s.Id); } return library; } }
         /// <summary>
         /// The index is written to a .tmp file and then swapped in, keeping the previous copy as
         /// .bak. The finally block removes a leftover temp file if serializing or replacing fails.

@@ -51,13 +51,13 @@ public class Store {
         return created;
     }
 
-    public void Save(Library d) {
+    public void Save(Library library) {
         Directory.CreateDirectory(DirectoryPath);
         var temp = FilePath + ".tmp";
         try {
             using (var stream = new FileStream(temp, FileMode.Create,
                 FileAccess.Write, FileShare.None)) {
-                Serializer.Serialize(stream, d);
+                Serializer.Serialize(stream, library);
                 stream.Flush(true);
             }
             if (File.Exists(FilePath)) {

@@ -30,45 +30,45 @@ public static class Tests {
             "run-" + Guid.NewGuid().ToString("N"));
         var store = new Store(path);
         bool migrated;
-        var d = store.Load(out migrated);
-        if (d.Groups.Count != 2 || d.Phrases.Count != 6) throw new Exception("Defaults");
-        d.Groups.Add(new Topic { Name = "新大类",
+        var library = store.Load(out migrated);
+        if (library.Groups.Count != 2 || library.Phrases.Count != 6) throw new Exception("Defaults");
+        library.Groups.Add(new Topic { Name = "新大类",
             Children = new List<string> { "空小类" }
         });
-        store.Save(d);
-        d = store.Load(out migrated);
+        store.Save(library);
+        library = store.Load(out migrated);
         // A subcategory holding no phrases must still be present after a save and reload.
-        if (!d.Groups.Any(g => g.Children.Contains("空小类"))) throw new Exception("Empty category persistence");
-        var p = d.Phrases[0];
+        if (!library.Groups.Any(g => g.Children.Contains("空小类"))) throw new Exception("Empty category persistence");
+        var p = library.Phrases[0];
         p.Group = "新大类"; p.Category = "空小类";
         // Mixes Chinese text, a line break and XML special characters to check that they
         // round-trip. The second save found an existing file, so a .bak must now exist.
         p.Content = "中文\n第二行 & < >";
-        store.Save(d);
-        d = store.Load(out migrated);
-        if (d.Phrases[0].Content != p.Content ||
+        store.Save(library);
+        library = store.Load(out migrated);
+        if (library.Phrases[0].Content != p.Content ||
             !System.IO.File.Exists(store.FilePath + ".bak")) throw new Exception("Atomic persistence");
         // A null subcategory renames the group itself. The phrase must follow both renames.
-        d.Rename("新大类", null, "新大类改名");
-        d.Rename("新大类改名", "空小类", "新小类");
-        d.Normalize();
-        if (d.Phrases[0].Group != "新大类改名" || d.Phrases[0].Category != "新小类") throw new Exception("Category rename references");
-        d.AddGroup("其他大类");
-        d.AddSub("其他大类", "接收小类");
-        d.RemoveCategory("新大类改名", null,
+        library.Rename("新大类", null, "新大类改名");
+        library.Rename("新大类改名", "空小类", "新小类");
+        library.Normalize();
+        if (library.Phrases[0].Group != "新大类改名" || library.Phrases[0].Category != "新小类") throw new Exception("Category rename references");
+        library.AddGroup("其他大类");
+        library.AddSub("其他大类", "接收小类");
+        library.RemoveCategory("新大类改名", null,
             new CategoryChoice { Group = "其他大类",
                 Sub = "接收小类" });
-        d.Normalize();
-        if (d.Phrases[0].Group != "其他大类" || d.Phrases[0].Category != "接收小类" || d.Groups.Any(g => g.Name == "新大类改名")) throw new Exception("Delete migration");
+        library.Normalize();
+        if (library.Phrases[0].Group != "其他大类" || library.Phrases[0].Category != "接收小类" || library.Groups.Any(g => g.Name == "新大类改名")) throw new Exception("Delete migration");
         bool rejected = false;
         // Removing a subcategory without a target while a phrase still uses it must throw
         // InvalidOperationException and leave the phrase where it was.
-        try { d.RemoveCategory("其他大类", "接收小类", null); }
+        try { library.RemoveCategory("其他大类", "接收小类", null); }
         catch (InvalidOperationException) { rejected = true; }
-        if (!rejected || d.Phrases[0].Group != "其他大类") throw new Exception("Unsafe delete protection");
-        store.Save(d);
-        d = store.Load(out migrated);
-        if (d.Phrases[0].Category != "接收小类") throw new Exception("Migration persistence");
+        if (!rejected || library.Phrases[0].Group != "其他大类") throw new Exception("Unsafe delete protection");
+        store.Save(library);
+        library = store.Load(out migrated);
+        if (library.Phrases[0].Category != "接收小类") throw new Exception("Migration persistence");
         var oldRoot = System.IO.Path.Combine(path, "legacy");
         System.IO.Directory.CreateDirectory(oldRoot);
         using (var stream = System.IO.File.Create(
