@@ -229,7 +229,7 @@ public partial class App:Form {
   e.Graphics.SmoothingMode=SmoothingMode.AntiAlias;
   // The border uses the same radius rule as UpdateFrame. The half-pixel inset puts the 1-pixel
   // stroke on whole pixels.
-  Ui.Border(e.Graphics,new RectangleF(.5f,.5f,Width-1,Height-1),following||manualResizing?0:15,Color.FromArgb(222,229,239));
+  Ui.Border(e.Graphics,new RectangleF(.5f,.5f,Width-1,Height-1),following||manualResizing?0:15,Ui.Line);
  }
  protected override void WndProc(ref Message m){
   // This is WM_NCLBUTTONDOWN on the sizing-border hit codes 10–17. It goes to BeginManualResize

@@ -309,7 +309,7 @@ public partial class App : Form
             dialog.Controls.Add(new Label { Text = "彩色标语（可选）", Left = 22, Top = 92, Width = 300 });
             var badge = new TextBox { Left = 22, Top = 118, Width = 135, MaxLength = 16, Text = original == null ? "" : original.BadgeText };
             dialog.Controls.Add(badge);
-            string color = original == null ? "#22B832" : original.BadgeColor;
+            string color = original == null ? BadgeColors.Default : original.BadgeColor;
             var sample = new BadgeSample { Left = 22, Top = 156, Width = 155, Height = 26, Text = badge.Text, Hex = color };
             dialog.Controls.Add(sample);
             badge.TextChanged += delegate { sample.Text = badge.Text; };

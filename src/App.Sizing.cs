@@ -50,7 +50,7 @@ public partial class App : Form
         {
             var start = new Rectangle(100, 100, 400, 600);
             var result = ResizeRectangle(start, new Point(35, 45), edge, WindowPreferences.Minimum);
-            if (result.Width < 280 || result.Height < 430) throw new Exception("Resize minimum");
+            if (result.Width < WindowPreferences.Minimum.Width || result.Height < WindowPreferences.Minimum.Height) throw new Exception("Resize minimum");
             bool fromLeft = edge == 10 || edge == 13 || edge == 16;
             if (fromLeft && result.Right != start.Right) throw new Exception("Left anchor");
             bool fromTop = edge == 12 || edge == 13 || edge == 14;

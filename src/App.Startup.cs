@@ -51,7 +51,7 @@ public partial class App : Form
         using (Bitmap bitmap = new Bitmap(list.Width,list.Height)) list.DrawToBitmap(bitmap,new Rectangle(Point.Empty,list.Size));
         // With 30-pixel rows, a 600-pixel list may paint at most 21 rows even though 20,000
         // phrases match.
-        if (list.PaintedRows > (list.Height/30)+1) throw new Exception("Visible rows only");
+        if (list.PaintedRows > (list.Height/PhraseList.RowHeight)+1) throw new Exception("Visible rows only");
         Console.WriteLine("Painted rows = " + list.PaintedRows + " of " + list.Count);
         // The benchmark writes to its own subfolder, so the user's phrase store is not
         // overwritten.

@@ -1031,7 +1031,7 @@ public partial class App : Form
         // keys.
         var destination = target;
         if (Win.IsIconic(destination))
-            Win.ShowWindow(destination, 9);
+            Win.ShowWindow(destination, Win.SW_RESTORE);
         Win.SetForegroundWindow(destination);
         // Stage 0 retries SetForegroundWindow every 180 ms until the destination is in front, and
         // gives up after 10 ticks (about 1.8 s). Stage 1 checks focus again and pastes. The last

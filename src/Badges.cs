@@ -39,7 +39,7 @@ internal static class BadgeColors {
 /// </summary>
 public class ProblemGroup { public string Major, Sub, Issue; public string Key { get { return Major.Length + ":" + Major + Sub.Length + ":" + Sub + Issue.Length + ":" + Issue; } } }
 public class BufferedLayout : TableLayoutPanel { public BufferedLayout() { DoubleBuffered = true; } }
-public class BadgeSample : Control { public string Hex="#22B832"; public BadgeSample() { DoubleBuffered=true; BackColor=Color.White; }
+public class BadgeSample : Control { public string Hex=BadgeColors.Default; public BadgeSample() { DoubleBuffered=true; BackColor=Color.White; }
     /// <summary>
     /// Blank Text returns before any badge is measured, and the width is capped at Width-1.
     /// </summary>

@@ -235,7 +235,7 @@ public static class LibraryTransfer
             // Missing columns fall back to defaults; Pinned is true only for the listed yes-words,
             // compared case-insensitively after trimming.
             var p = new Phrase { Title = titleIx < 0 ? "" : values[titleIx], Content = values[contentIx], IssueGroup = issueIx < 0 ? "" : values[issueIx].Trim(),
-                BadgeText = badgeIx < 0 ? "" : values[badgeIx].Trim(), BadgeColor = colorIx < 0 ? "#22B832" : BadgeColors.Normalize(values[colorIx]),
+                BadgeText = badgeIx < 0 ? "" : values[badgeIx].Trim(), BadgeColor = colorIx < 0 ? BadgeColors.Default : BadgeColors.Normalize(values[colorIx]),
                 Group = groupIx < 0 ? "导入话术" : values[groupIx], Category = catIx < 0 ? "未分类" : values[catIx], Pinned = pinIx >= 0 && new[] { "是", "置顶", "1", "true", "yes", "y" }.Contains(values[pinIx].Trim(), StringComparer.OrdinalIgnoreCase) };
             Prepare(p); result.Data.Phrases.Add(p);
         }

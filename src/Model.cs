@@ -26,7 +26,7 @@ public class Phrase {
   [XmlIgnore] public string SearchKey = "";
   public string IssueGroup = "";
   public string BadgeText = "";
-  public string BadgeColor = "#22B832";
+  public string BadgeColor = BadgeColors.Default;
   [XmlIgnore] public Color BadgeFill;
   public void Index() {
     IssueGroup = (IssueGroup ?? "").Trim();
