@@ -114,7 +114,7 @@ public partial class App:Form {
   // Seven fixed rows come first: header 55, target bar 43, mode tabs 35, search 47, category tabs
   // 38, filter 34 and action bar 28. After them the content row takes the remaining height,
   // followed by controls at 41 and status at 18.
-  foreach(int h in new[]{55,43,35,47,38,34,28}){int height=h;root.RowStyles.Add(new RowStyle(SizeType.Absolute,height));}
+  foreach(int height in new[]{55,43,35,47,38,34,28})root.RowStyles.Add(new RowStyle(SizeType.Absolute,height));
   root.RowStyles.Add(new RowStyle(SizeType.Percent,100));root.RowStyles.Add(new RowStyle(SizeType.Absolute,41));root.RowStyles.Add(new RowStyle(SizeType.Absolute,18));
   var header=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty};root.Controls.Add(header);
   var brand=new Brand{Left=0,Top=0,Width=195,Height=54};header.Controls.Add(brand);
@@ -157,7 +157,7 @@ public partial class App:Form {
   filter=new Panel{Dock=DockStyle.Fill,Margin=new Padding(0,3,0,2)};root.Controls.Add(filter);
   // The one settings button does a different job in each mode: it manages sticker categories,
   // imports platform images, or manages phrase categories.
-  categoryManageButton=Button("",33);var settings=categoryManageButton;settings.Glyph="settings";settings.Quiet=true;settings.Dock=DockStyle.Right;filter.Controls.Add(settings);settings.Click+=delegate{if(mode=="表情包")ManageStickerCategories();else if(mode=="表情")ImportPlatformImages();else ManageCategories();};tips.SetToolTip(settings,"管理大类和小类");
+  categoryManageButton=Button("",33);categoryManageButton.Glyph="settings";categoryManageButton.Quiet=true;categoryManageButton.Dock=DockStyle.Right;filter.Controls.Add(categoryManageButton);categoryManageButton.Click+=delegate{if(mode=="表情包")ManageStickerCategories();else if(mode=="表情")ImportPlatformImages();else ManageCategories();};tips.SetToolTip(categoryManageButton,"管理大类和小类");
   subButtons.Dock=DockStyle.Fill;filter.Controls.Add(subButtons);subButtons.BringToFront();subButtons.Selected+=delegate(string name){subs.SelectedItem=name;};
   subButtons.HeightNeeded+=RequestSecondaryHeight;
   // The refreshing flag stops recursion while RefreshFilters fills the combos again. 全部问题 maps to
@@ -166,7 +166,7 @@ public partial class App:Form {
   // An index of 0 (the first entry) or -1 (no selection) both mean no subcategory filter.
   subs.SelectedIndexChanged+=delegate{if(refreshing)return;sub=subs.SelectedIndex<=0?"":subs.Text;Render();};
   var action=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty};root.Controls.Add(action);
-  newContentButton=Button("新建",64);var add=newContentButton;add.Glyph="plus";add.Quiet=true;add.ForeColor=Ui.Blue;add.Dock=DockStyle.Right;action.Controls.Add(add);add.Click+=delegate{NewContent();};
+  newContentButton=Button("新建",64);newContentButton.Glyph="plus";newContentButton.Quiet=true;newContentButton.ForeColor=Ui.Blue;newContentButton.Dock=DockStyle.Right;action.Controls.Add(newContentButton);newContentButton.Click+=delegate{NewContent();};
   counter.Dock=DockStyle.Fill;counter.ForeColor=Ui.Muted;counter.Font=Ui.Small;counter.TextAlign=ContentAlignment.MiddleLeft;counter.Margin=Padding.Empty;action.Controls.Add(counter);counter.BringToFront();
   contentHost=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty};root.Controls.Add(contentHost);
   list.Dock=DockStyle.Fill;list.Margin=Padding.Empty;contentHost.Controls.Add(list);

@@ -138,11 +138,8 @@ public partial class App : Form
         };
         foreach (var preset in presets)
         {
-            // The Click lambda captures this iteration's size, so each item applies its own
-            // preset.
-            var size = preset.Size;
             var item = new ToolStripMenuItem(preset.Text);
-            item.Click += (s, e) => SetWindowSize(size);
+            item.Click += (s, e) => SetWindowSize(preset.Size);
             sizeMenu.DropDownItems.Add(item);
         }
         menu.Items.Insert(0, sizeMenu);

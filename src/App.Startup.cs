@@ -152,11 +152,10 @@ public partial class App : Form
     void ImportPlatformImages()
     {
         if (!ReadyForIO()) return;
-        string destination = emojiCategory == "通用表情" ? "通用表情" : emojiCategory;
         // The category is added to a clone and saved first; if saving fails the method stops, so
         // stickerCategory never names an unsaved category.
-        if (!stickerLibrary.Categories.Contains(destination)) { StickerLibrary next=stickerLibrary.Clone(); next.AddCategory(destination); if (!SaveStickerLibrary(next)) return; }
-        stickerCategory = destination; RefreshStickerCategories(); SetMode("表情包"); AddStickers(destination);
+        if (!stickerLibrary.Categories.Contains(emojiCategory)) { StickerLibrary next=stickerLibrary.Clone(); next.AddCategory(emojiCategory); if (!SaveStickerLibrary(next)) return; }
+        stickerCategory = emojiCategory; RefreshStickerCategories(); SetMode("表情包"); AddStickers(emojiCategory);
     }
 
     string PreferencesFile { get { return Path.Combine(store.DirectoryPath,"ui-options.xml"); } }

@@ -47,8 +47,7 @@ public class Store {
             Save(library);
             return library;
         }
-        var created = Library.Fresh();
-        return created;
+        return Library.Fresh();
     }
 
     public void Save(Library library) {

@@ -98,10 +98,8 @@ public class ResizeGrip : Control
         base.OnPaint(e);
         using (var pen = new Pen(Color.FromArgb(160, 176, 199), 1.3f))
         {
-            int offset;
-            foreach (var marker in new[] { 4, 8, 12 })
+            foreach (var offset in new[] { 4, 8, 12 })
             {
-                offset = marker;
                 // Draws three strokes parallel to the corner diagonal. With offset 4 on the
                 // default 18×18 grip, the line runs from (14,15) to (15,14).
                 e.Graphics.DrawLine(pen, Width - offset, Height - 3, Width - 3, Height - offset);
