@@ -42,13 +42,13 @@ public class Phrase {
     SearchKey = (Content + "\n" + Group + "\n" + Category + "\n" + IssueGroup + "\n" + BadgeText).ToUpperInvariant();
   }
   /// <summary>
-  /// The derived fields are copied as well, so a clone doesn't need Index to be run again.
-  /// </summary>
-  /// <summary>
   /// The title the editor saves: the badge, if any, then the content's first line cut to 30
   /// characters, so "会员" and "您好\n请问" give "会员 · 您好".
   /// </summary>
   public static string TitleFor(string content, string badge) { string line = (content ?? "").Trim().Split('\n')[0].Trim(); if (line.Length > 30) line = line.Substring(0, 30) + "…"; return string.IsNullOrWhiteSpace(badge) ? line : badge.Trim() + " · " + line; }
+  /// <summary>
+  /// The derived fields are copied as well, so a clone doesn't need Index to be run again.
+  /// </summary>
   public Phrase Clone() { return new Phrase { Group = Group, Category = Category, Title = Title, Content = Content, Pinned = Pinned, SortOrder = SortOrder, SearchKey = SearchKey, IssueGroup = IssueGroup, BadgeText = BadgeText, BadgeColor = BadgeColor, DisplayText = DisplayText, BadgeFill = BadgeFill, CategoryKey = CategoryKey, IssueKey = IssueKey }; }
 }
 public class Topic {
